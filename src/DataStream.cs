@@ -262,6 +262,41 @@ namespace Intel.DAL.Common.Utils
         #endregion
 
 
+        #region Constructor
+
+        /// <summary>
+        /// A null setting is off: no MaxDataAvailableSize, no spilling and no write combining
+        /// threshold (0), no flow control (Int64.MaxValue), not peek-only, 1024-word combining
+        /// pages, and errors logged through Logger.
+        /// </summary>
+        public DataStream(string name, long? maxDataAvailableSize, bool? peekOnly, int? wcSize, string backingStorePath,
+                          long? backingStoreThreshold, long? backingStoreUsageThreshold, long? dataUsageThreshold,
+                          long? writeCombiningThreshold, Action<string> logMethod)
+        {
+            _name = name;
+            _maxDataAvailableSize = maxDataAvailableSize ?? 0;
+            _peekOnly = peekOnly ?? false;
+            _writeCombiningSize = wcSize ?? 1024;
+            _backingStorePath = backingStorePath;
+            _backingStoreThreshold = backingStoreThreshold ?? 0;
+            _backingStoreUsageThreshold = backingStoreUsageThreshold ?? Int64.MaxValue;
+            _dataUsageThreshold = dataUsageThreshold ?? Int64.MaxValue;
+            _writeCombiningThreshold = writeCombiningThreshold ?? 0;
+            _log = logMethod ?? (message => Logger.Error(message));
+
+            _sync = new object();
+            _pendingSync = new object();
+            _dataProduced = new AutoResetEvent(false);
+            _backingStoreRead = new AutoResetEvent(false);
+            _unblockWrite = new AutoResetEvent(false);
+            _pages = new IndexableQueue<Page>();
+            _pendingWork = new Queue<WorkItem>();
+            _currentWritePage.Buffer = new uint[_writeCombiningSize];
+        }
+
+        #endregion
+
+
         #region Properties
 
         public string Name

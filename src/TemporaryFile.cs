@@ -11,6 +11,15 @@ namespace Intel.DAL.Common.Utils
             string tempName = Path.GetTempFileName();
             Info = new FileInfo(tempName);
         }
+
+        /// <summary>
+        /// Makes an empty file with a random name in the given folder.
+        /// </summary>
+        public TemporaryFile(string folder)
+        {
+            Info = new FileInfo(Path.Combine(folder, Path.GetRandomFileName()));
+            Info.Create().Dispose();
+        }
         ~TemporaryFile()
         {
             Dispose(false);
