@@ -612,6 +612,12 @@ namespace Intel.DAL.Common.Utils
                     {
                         while (_bufferSize == 0 && _backingStoreSize == 0)
                         {
+                            if (Interlocked.Read(ref _state) == (long)State.Terminated)
+                            {
+                                if (_transferError == null)
+                                    throw new TerminatedDataStreamException();
+                                throw new TerminatedDataStreamException(_transferError);
+                            }
                             // avoid deadlocking with PageStore
                             Monitor.Exit(_sync);
                             Thread.Sleep(1);
@@ -789,6 +795,12 @@ namespace Intel.DAL.Common.Utils
                     {
                         while (_bufferSize == 0 && _backingStoreSize == 0)
                         {
+                            if (Interlocked.Read(ref _state) == (long)State.Terminated)
+                            {
+                                if (_transferError == null)
+                                    throw new TerminatedDataStreamException();
+                                throw new TerminatedDataStreamException(_transferError);
+                            }
                             // avoid deadlocking with PageStore
                             Monitor.Exit(_sync);
                             Thread.Sleep(1);
@@ -1127,17 +1139,17 @@ namespace Intel.DAL.Common.Utils
         }
 
         /// <summary>
-        /// Caller holds _sync. A write gets its own page when the backlog is at or below
-        /// _writeCombiningThreshold, or when it fills at least a page and the combining page is
-        /// empty. Otherwise it is appended to the combining page.
+        /// Caller holds _sync. A write gets its own page when the combining page is empty and
+        /// either the backlog is at or below _writeCombiningThreshold or the write fills at least
+        /// a page. Otherwise it is appended to the combining page, so it stays behind older words.
         /// </summary>
         private void PrivateWrite(uint[] buffer, int size, int offset, long dataAvailableSize)
         {
             int writeCombiningSize = _writeCombiningSize;
             int currWritePageSize = _currentWritePage.Size;
 
-            if ((dataAvailableSize <= _writeCombiningThreshold)
-                || (size >= writeCombiningSize && currWritePageSize == 0))
+            if (((dataAvailableSize <= _writeCombiningThreshold)
+                || (size >= writeCombiningSize)) && currWritePageSize == 0)
             {
                 Page page;
 
@@ -1283,19 +1295,7 @@ namespace Intel.DAL.Common.Utils
                     _backingStoreFileIndex = 0;
                 }
 
-                int itemSize = page.Size * UintSize;
-                int startIndex = 0;
-                PagedData pagedData = page.PagedData;
-
-                page.Buffer = new uint[page.Size];
-
-                while (itemSize > 0)
-                {
-                    byte[] temp = pagedData.BackingStoreFile.Read(pagedData.StartIndex + startIndex, itemSize > LargeObjectLimit ? LargeObjectLimit : itemSize);
-                    Buffer.BlockCopy(temp, 0, page.Buffer, startIndex, temp.Length);
-                    startIndex += temp.Length;
-                    itemSize -= temp.Length;
-                }
+                ReadPageBack(ref page);
                 _backingStoreSize -= page.Size;
                 page.PagedData = null;
 
@@ -1306,6 +1306,27 @@ namespace Intel.DAL.Common.Utils
                 }
             }
             return page;
+        }
+
+        /// <summary>
+        /// Fills a spilled page's Buffer from its file. It changes neither the queue nor the file,
+        /// so Peek can use it on its own copy of a queued page.
+        /// </summary>
+        private static void ReadPageBack(ref Page page)
+        {
+            int itemSize = page.Size * UintSize;
+            int startIndex = 0;
+            PagedData pagedData = page.PagedData;
+
+            page.Buffer = new uint[page.Size];
+
+            while (itemSize > 0)
+            {
+                byte[] temp = pagedData.BackingStoreFile.Read(pagedData.StartIndex + startIndex, itemSize > LargeObjectLimit ? LargeObjectLimit : itemSize);
+                Buffer.BlockCopy(temp, 0, page.Buffer, startIndex, temp.Length);
+                startIndex += temp.Length;
+                itemSize -= temp.Length;
+            }
         }
         #endregion
 
@@ -1383,23 +1404,6 @@ namespace Intel.DAL.Common.Utils
                     throw new DataStreamException("Peek size must be a positive number.");
                 }
 
-                // Convert the offset into an absolute stream position using the earliest unread
-                // page. Example: with the current read page at absolute offset 5000, read position
-                // 10 and offset 3, the target is 5013.
-                long firstStartIndex = _currentReadPagePosition + offset;
-                if (_currentReadPage.Size != 0)
-                {
-                    firstStartIndex += _currentReadPage.AbsoluteOffset;
-                }
-                else if (_pages.Count > 0)
-                {
-                    firstStartIndex += _pages[0].AbsoluteOffset;
-                }
-                else
-                {
-                    firstStartIndex += _currentWritePage.AbsoluteOffset;
-                }
-
                 long traget = size;
                 if (traget > MaxBufferSize)
                 {
@@ -1456,6 +1460,24 @@ namespace Intel.DAL.Common.Utils
                     traget = _bufferSize - offset;
 
                 if (traget < 1) { return new uint[0]; }
+
+                // Worked out after the waits, since reads and writes move the pages meanwhile.
+                // Convert the offset into an absolute stream position using the earliest unread
+                // page. Example: with the current read page at absolute offset 5000, read position
+                // 10 and offset 3, the target is 5013.
+                long firstStartIndex = _currentReadPagePosition + offset;
+                if (_currentReadPage.Size != 0)
+                {
+                    firstStartIndex += _currentReadPage.AbsoluteOffset;
+                }
+                else if (_pages.Count > 0)
+                {
+                    firstStartIndex += _pages[0].AbsoluteOffset;
+                }
+                else
+                {
+                    firstStartIndex += _currentWritePage.AbsoluteOffset;
+                }
 
                 uint[] result = new uint[traget];
                 int pageIndex = 0;
@@ -1526,6 +1548,10 @@ namespace Intel.DAL.Common.Utils
                 int resultIndex = 0;
                 while (remaining > 0)
                 {
+                    if (page.PagedData != null)
+                    {
+                        ReadPageBack(ref page);
+                    }
                     long pageSize = (remaining > (page.Size - pageOffset)) ? (page.Size - pageOffset) : remaining;
                     Buffer.BlockCopy(page.Buffer, pageOffset * UintSize, result, resultIndex * UintSize, (int)pageSize * UintSize);
                     pageOffset = 0;
