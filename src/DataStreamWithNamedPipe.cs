@@ -275,14 +275,16 @@ namespace Intel.DAL.Common.Utils
         }
 
         /// <summary>
-        /// Blocks until the client has read everything written. It has no effect if no client ever
+        /// On Windows, blocks until the client has read everything written; elsewhere pipes have no
+        /// drain, and what was written still reaches the client. It has no effect if no client ever
         /// connected.
         /// </summary>
         public void DoneWriting()
         {
             if ((_connected)&&(!_doneWriting))
             {
-                _pipeServer.WaitForPipeDrain();
+                if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                    _pipeServer.WaitForPipeDrain();
                 _doneWriting = true;
             }
         }

@@ -213,12 +213,10 @@ namespace Intel.DAL.Common.Utils
 					bufferSize = maxSize;
 				}
 
-				// Mutate the given uint[] into a byte[] so we can fill it.  Note
-				//  that there is no copying going on here, all we are doing is
-				//  getting a new point of reference for how the real memory in 
-				//  the buffer should be interpreted.
-				MutateBuffer mutateBuffer = new MutateBuffer(buffer, bufferSize * UintSize);
-                int returnValue = _stream.Read(mutateBuffer.ByteBuffer, 0, mutateBuffer.BufferByteSize);
+				// Read the bytes, then copy them into the caller's uint[]
+				byte[] bytes = new byte[bufferSize * UintSize];
+                int returnValue = _stream.Read(bytes, 0, bytes.Length);
+				Buffer.BlockCopy(bytes, 0, buffer, 0, returnValue);
 
 				// if we finally read the last of the stream, close it for future read attempts
 				if (readAllRemaining) {

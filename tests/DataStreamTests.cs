@@ -206,6 +206,12 @@ namespace DataStream.Tests
 
             Assert.Throws<DataStreamException>(() => DataStreamFactory.Create("Arguments").Peek(-1, 1));
             Assert.Throws<DataStreamException>(() => DataStreamFactory.Create("Arguments").Peek(0, 0));
+
+            IDataStream netStream = DataStreamFactory.Create(new MemoryStream(new byte[40]));
+            Assert.Throws<ArgumentNullException>(() => netStream.Read(1, ref none));
+            Assert.Throws<ArgumentOutOfRangeException>(() => netStream.Read(11, ref small));
+            IDataStream pipe = DataStreamFactory.CreateToPipe("pipe" + Guid.NewGuid().ToString("N"));
+            Assert.Throws<DataStreamException>(() => pipe.Write(Words(0, 10), 1, 10));
         }
 
         [Fact]
