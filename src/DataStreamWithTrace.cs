@@ -29,11 +29,11 @@ namespace Intel.DAL.Common.Utils
         #endregion Constructors
 
         #region Private Methods
-        private void Trace(int level, string call, long words)
+        private void Trace(int level, string format, params object[] args)
         {
             if (_level >= level)
             {
-                _log(string.Format("{0}: {1} {2} words", _name, call, words));
+                _log(_name + ": " + string.Format(format, args));
             }
         }
         #endregion
@@ -84,72 +84,72 @@ namespace Intel.DAL.Common.Utils
         public uint[] Read()
         {
             uint[] data = _stream.Read();
-            Trace(2, "Read()", data == null ? 0 : data.Length);
+            Trace(2, "Read() {0} words", data == null ? 0 : data.Length);
             return data;
         }
 
         public uint[] Read(int maxSize)
         {
             uint[] data = _stream.Read(maxSize);
-            Trace(2, "Read(int)", data == null ? 0 : data.Length);
+            Trace(2, "Read(int) {0} words", data == null ? 0 : data.Length);
             return data;
         }
 
         public int Read(int maxNumElements, ref uint[] buffer)
         {
             int length = _stream.Read(maxNumElements, ref buffer);
-            Trace(2, "Read(int, ref uint[])", length);
+            Trace(2, "Read(int, ref uint[]) {0} words", length);
             return length;
         }
 
         public void Write(uint[] buffer)
         {
             _stream.Write(buffer);
-            Trace(2, "Write(uint[])", buffer == null ? 0 : buffer.Length);
+            Trace(2, "Write(uint[]) {0} words", buffer == null ? 0 : buffer.Length);
         }
 
         public void Write(uint[] buffer, int size)
         {
             _stream.Write(buffer, size);
-            Trace(2, "Write(uint[], int)", size);
+            Trace(2, "Write(uint[], int) {0} words", size);
         }
 
         public void Write(uint[] buffer, int size, int offset)
         {
             _stream.Write(buffer, size, offset);
-            Trace(2, "Write(uint[], int, int)", size);
+            Trace(2, "Write(uint[], int, int) {0} words", size);
         }
 
         public void DoneWriting()
         {
             _stream.DoneWriting();
-            Trace(1, "DoneWriting()", 0);
+            Trace(1, "DoneWriting()");
         }
 
         public void Terminate()
         {
             _stream.Terminate();
-            Trace(1, "Terminate()", 0);
+            Trace(1, "Terminate()");
         }
 
         public uint[] Peek()
         {
             uint[] data = _stream.Peek();
-            Trace(2, "Peek()", data.Length);
+            Trace(2, "Peek() {0} words", data.Length);
             return data;
         }
 
         public uint[] Peek(int size)
         {
             uint[] data = _stream.Peek(size);
-            Trace(2, "Peek(int)", data.Length);
+            Trace(2, "Peek(int) {0} words", data.Length);
             return data;
         }
 
         public uint[] Peek(long offset, int size)
         {
             uint[] data = _stream.Peek(offset, size);
-            Trace(2, "Peek(long, int)", data.Length);
+            Trace(2, "Peek(long, int) {0} words", data.Length);
             return data;
         }
         #endregion
