@@ -134,6 +134,28 @@ namespace DataStream.Tests
         }
 
         [Fact]
+        public void BackingStoreUsageThresholdHoldsTheWriterUntilSpilledPagesAreRead()
+        {
+            IDataStream stream = DataStreamFactory.Create(new DataStreamFactory.DataStreamOptions
+            {
+                Name = "SpillFlow", WcSize = 50, BackingStoreThreshold = 100, BackingStoreUsageThreshold = 100
+            });
+            var writer = new Thread(() =>
+            {
+                for (int i = 0; i < 6; i++)
+                {
+                    stream.Write(Words(i * 50, 50));
+                }
+            });
+            writer.Start();
+
+            Assert.False(writer.Join(300));
+            Assert.Equal(Words(0, 150), stream.Read(150));
+            Assert.True(writer.Join(5000));
+            Assert.Equal(Words(150, 150), stream.Read(150));
+        }
+
+        [Fact]
         public void WritePastMaxDataAvailableSizeThrowsAndSetsTransferError()
         {
             IDataStream stream = DataStreamFactory.Create("Max", false, null, 100);
