@@ -149,7 +149,7 @@ namespace Intel.DAL.Common.Utils
 
         private readonly AutoResetEvent _dataProduced;
         private readonly AutoResetEvent _backingStoreRead;
-        private readonly AutoResetEvent _unblockWrite;
+        private readonly ManualResetEvent _unblockWrite;
 
         #endregion
 
@@ -288,7 +288,7 @@ namespace Intel.DAL.Common.Utils
             _pendingSync = new object();
             _dataProduced = new AutoResetEvent(false);
             _backingStoreRead = new AutoResetEvent(false);
-            _unblockWrite = new AutoResetEvent(false);
+            _unblockWrite = new ManualResetEvent(false);
             _pages = new IndexableQueue<Page>();
             _pendingWork = new Queue<WorkItem>();
             _currentWritePage.Buffer = new uint[_writeCombiningSize];
@@ -943,12 +943,19 @@ namespace Intel.DAL.Common.Utils
                     throw new DataStreamException("Write occurred after 'Done Writing' indication.");
                 }
                 // Writers block while buffered data exceeds _dataUsageThreshold;
-                // DecreaseBufferSize releases them. Int64.MaxValue disables this throttling.
+                // DecreaseBufferSize releases them all, and Terminate ends their wait with an
+                // exception. Int64.MaxValue disables this throttling.
                 if (_dataUsageThreshold != Int64.MaxValue)
                 {
                     while (_writeBlocked)
                     {
                         _unblockWrite.WaitOne();
+                        if (Interlocked.Read(ref _state) == (long)State.Terminated)
+                        {
+                            if (_transferError == null)
+                                throw new TerminatedDataStreamException();
+                            throw new TerminatedDataStreamException(_transferError);
+                        }
                     }
                 }
 
@@ -1217,7 +1224,7 @@ namespace Intel.DAL.Common.Utils
             {
                 long dataAvailableSize = Interlocked.Read(ref _dataAvailableSize);
                 // Too much data is on disk already, so block until DequeuePage reads some back and
-                // signals _backingStoreRead.
+                // signals _backingStoreRead, or Terminate ends the wait.
                 while (_backingStoreSize > _backingStoreUsageThreshold)
                 {
                     _backingStoreBlocked = true;
@@ -1225,6 +1232,12 @@ namespace Intel.DAL.Common.Utils
                     _backingStoreRead.WaitOne(); // wait for room in backing storage
                     Monitor.Enter(_sync);
                     _backingStoreBlocked = false;
+                    if (Interlocked.Read(ref _state) == (long)State.Terminated)
+                    {
+                        if (_transferError == null)
+                            throw new TerminatedDataStreamException();
+                        throw new TerminatedDataStreamException(_transferError);
+                    }
                 }
                 if (dataAvailableSize - _backingStoreSize > _backingStoreThreshold)
                 {
@@ -1347,13 +1360,15 @@ namespace Intel.DAL.Common.Utils
             _dataProduced.Set();
         }
         /// <summary>
-        /// Unconditional. One signal is enough, because each woken waiter passes it on while
-        /// _producedDataIndicator is above zero.
+        /// Unconditional. One signal is enough for readers, because each woken waiter passes it on
+        /// while _producedDataIndicator is above zero. Writers held by either threshold wake too.
         /// </summary>
         public void Terminate()
         {
             Interlocked.Exchange(ref _state, (long)State.Terminated);
             _dataProduced.Set();
+            _unblockWrite.Set();
+            _backingStoreRead.Set();
         }
         #endregion
         #endregion
@@ -1361,7 +1376,7 @@ namespace Intel.DAL.Common.Utils
         #region Peek
         /// <summary>
         /// Looks at all available data (capped at MaxBufferSize) without consuming it, waiting as
-        /// Peek(long, int) does.
+        /// Peek(long, int) does. With nothing available yet it waits for the first word.
         /// </summary>
         public uint[] Peek()
         {
@@ -1369,6 +1384,10 @@ namespace Intel.DAL.Common.Utils
             if (dataAvailableSize > MaxBufferSize)
             {
                 dataAvailableSize = MaxBufferSize;
+            }
+            if (dataAvailableSize < 1)
+            {
+                dataAvailableSize = 1;
             }
             return Peek(0, (int)dataAvailableSize);
         }
@@ -1604,6 +1623,7 @@ namespace Intel.DAL.Common.Utils
             if (_bufferSize > _dataUsageThreshold)
             {
                 _writeBlocked = true;
+                _unblockWrite.Reset();
             }
         }
         /// <summary>

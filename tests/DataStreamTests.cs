@@ -16,17 +16,17 @@ namespace DataStream.Tests
         }
 
         /// <summary>
-        /// Starts a read on a thread of its own and gives it time to block; the function returned
-        /// waits for the read to end and gives what it threw.
+        /// Starts a call on a thread of its own and gives it time to block; the function returned
+        /// waits for the call to end and gives what it threw.
         /// </summary>
-        private static Func<Exception> StartReader(Action read)
+        private static Func<Exception> StartBlockedCall(Action call)
         {
             Exception error = null;
             var reader = new Thread(() =>
             {
                 try
                 {
-                    read();
+                    call();
                 }
                 catch (Exception e)
                 {
@@ -37,7 +37,7 @@ namespace DataStream.Tests
             Thread.Sleep(200);
             return () =>
             {
-                Assert.True(reader.Join(5000), "The reader is still waiting.");
+                Assert.True(reader.Join(5000), "The call is still waiting.");
                 return error;
             };
         }
@@ -87,6 +87,19 @@ namespace DataStream.Tests
         }
 
         [Fact]
+        public void PeekBeforeAnyWriteWaitsForTheFirstWord()
+        {
+            IDataStream stream = DataStreamFactory.Create("PeekFirst", true);
+            uint[] peeked = null;
+            Func<Exception> peekError = StartBlockedCall(() => peeked = stream.Peek());
+            stream.Write(Words(0, 10));
+
+            Assert.Null(peekError());
+            Assert.Equal(Words(0, 1), peeked);
+            Assert.Equal(Words(0, 10), stream.Peek());
+        }
+
+        [Fact]
         public void SpilledPagesGoToFilesInTheBackingStoreFolderAndComeBackInOrder()
         {
             string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
@@ -116,7 +129,7 @@ namespace DataStream.Tests
         }
 
         [Fact]
-        public void DataUsageThresholdHoldsTheWriterUntilTheReaderDrains()
+        public void DataUsageThresholdHoldsTheWritersUntilTheReaderDrains()
         {
             IDataStream stream = DataStreamFactory.Create(new DataStreamFactory.DataStreamOptions
             {
@@ -124,13 +137,13 @@ namespace DataStream.Tests
             });
             stream.Write(Words(0, 100));
             stream.Write(Words(100, 10));
-            var writer = new Thread(() => stream.Write(Words(110, 10)));
-            writer.Start();
+            var writers = new[] { new Thread(() => stream.Write(Words(110, 10))), new Thread(() => stream.Write(Words(120, 10))) };
+            Array.ForEach(writers, writer => writer.Start());
 
-            Assert.False(writer.Join(300));
+            Assert.False(writers[0].Join(300));
             Assert.Equal(Words(0, 110), stream.Read());
-            Assert.True(writer.Join(5000));
-            Assert.Equal(Words(110, 10), stream.Read());
+            Assert.True(writers.All(writer => writer.Join(5000)));
+            Assert.Equal(Words(110, 20), stream.Read(20).OrderBy(word => word));
         }
 
         [Fact]
@@ -183,10 +196,37 @@ namespace DataStream.Tests
         public void TerminateGivesABlockedReaderTerminatedDataStreamException()
         {
             IDataStream stream = DataStreamFactory.Create("Terminate");
-            Func<Exception> readerError = StartReader(() => stream.Read());
+            Func<Exception> readerError = StartBlockedCall(() => stream.Read());
             stream.Terminate();
 
             Assert.IsType<TerminatedDataStreamException>(readerError());
+        }
+
+        [Fact]
+        public void TerminateReleasesAWriterHeldByEitherThreshold()
+        {
+            IDataStream throttled = DataStreamFactory.Create(new DataStreamFactory.DataStreamOptions
+            {
+                Name = "TerminateThrottled", DataUsageThreshold = 100
+            });
+            throttled.Write(Words(0, 110));
+            Func<Exception> throttledError = StartBlockedCall(() => throttled.Write(Words(110, 10)));
+            IDataStream spilling = DataStreamFactory.Create(new DataStreamFactory.DataStreamOptions
+            {
+                Name = "TerminateSpilling", WcSize = 50, BackingStoreThreshold = 100, BackingStoreUsageThreshold = 100
+            });
+            Func<Exception> spillingError = StartBlockedCall(() =>
+            {
+                for (int i = 0; i < 6; i++)
+                {
+                    spilling.Write(Words(i * 50, 50));
+                }
+            });
+            throttled.Terminate();
+            spilling.Dispose();
+
+            Assert.IsType<TerminatedDataStreamException>(throttledError());
+            Assert.IsType<TerminatedDataStreamException>(spillingError());
         }
 
         [Fact]
@@ -286,7 +326,7 @@ namespace DataStream.Tests
         public void AFailedDeferredWriteEndsAWaitingReader()
         {
             IDataStream stream = DataStreamFactory.Create("FailedDeferred", false, 256);
-            Func<Exception> readerError = StartReader(() => stream.Read(100));
+            Func<Exception> readerError = StartBlockedCall(() => stream.Read(100));
             stream.Write(Words(0, 300), 150, 200);
 
             Assert.IsType<TerminatedDataStreamException>(readerError());
