@@ -104,7 +104,7 @@ namespace Intel.DAL.Common.Utils
             /// </summary>
             public override int GetHashCode()
             {
-                return this.Name.GetHashCode() ^ this.PeekOnly.GetHashCode() ^ this.WcSize.GetHashCode() ^
+                return (this.Name == null ? 0 : this.Name.GetHashCode()) ^ this.PeekOnly.GetHashCode() ^ this.WcSize.GetHashCode() ^
                     this.MaxDataAvailableSize.GetHashCode() ^ this.BackingStoreThreshold.GetHashCode() ^ this.WriteCombiningThreshold.GetHashCode();
             }
 
@@ -145,9 +145,10 @@ namespace Intel.DAL.Common.Utils
         /// </summary>
         private static void FillReportEnabledDataStreamNames()
         {
-            // The map is assigned before parsing. A missing or bad file therefore leaves an empty
-            // map instead of null, and the file is not read again.
-            _reportEnabledDataStreamNames = new Dictionary<string, int>();
+            // The map is filled first and assigned after parsing, so a concurrent lookup never sees
+            // it half filled. A missing or bad file leaves an empty map instead of null, and the
+            // file is not read again.
+            var reportEnabledDataStreamNames = new Dictionary<string, int>();
             string streamtPerfReportEnablerFilePath = Path.Combine(Directory.GetCurrentDirectory(), "DataStreamPerfReportEnabler.xml");
             if (File.Exists(streamtPerfReportEnablerFilePath))
             {
@@ -163,7 +164,7 @@ namespace Intel.DAL.Common.Utils
                         {
                             // A repeated name overwrites the earlier entry, so the last enabled
                             // element wins.
-                            _reportEnabledDataStreamNames[iter.Current.GetAttribute("name", "")] = Convert.ToInt32(iter.Current.GetAttribute("reportTimePeriodSec", ""));
+                            reportEnabledDataStreamNames[iter.Current.GetAttribute("name", "")] = Convert.ToInt32(iter.Current.GetAttribute("reportTimePeriodSec", ""));
                         }
                     }
                 }
@@ -171,6 +172,7 @@ namespace Intel.DAL.Common.Utils
                 {
                 }
             }
+            _reportEnabledDataStreamNames = reportEnabledDataStreamNames;
         }
 
         /// <summary>
@@ -179,7 +181,7 @@ namespace Intel.DAL.Common.Utils
         /// </summary>
         private static void FillTraceEnabledDataStreamNames()
         {
-            _traceEnabledDataStreamNames = new Dictionary<string, int>();
+            var traceEnabledDataStreamNames = new Dictionary<string, int>();
             string streamTraceEnablerFilePath = Path.Combine(Directory.GetCurrentDirectory(), "DataStreamTraceEnabler.xml");
             if (File.Exists(streamTraceEnablerFilePath))
             {
@@ -191,7 +193,7 @@ namespace Intel.DAL.Common.Utils
                     {
                         if (Convert.ToBoolean(iter.Current.GetAttribute("enabled", "")))
                         {
-                            _traceEnabledDataStreamNames[iter.Current.GetAttribute("name", "")] = Convert.ToInt32(iter.Current.GetAttribute("level", ""));
+                            traceEnabledDataStreamNames[iter.Current.GetAttribute("name", "")] = Convert.ToInt32(iter.Current.GetAttribute("level", ""));
                         }
                     }
                 }
@@ -199,6 +201,7 @@ namespace Intel.DAL.Common.Utils
                 {
                 }
             }
+            _traceEnabledDataStreamNames = traceEnabledDataStreamNames;
         }
 
         /// <summary>

@@ -100,6 +100,13 @@ namespace DataStream.Tests
         }
 
         [Fact]
+        public void OptionsWithoutANameServeAsAKey()
+        {
+            var seen = new HashSet<DataStreamFactory.DataStreamOptions> { new DataStreamFactory.DataStreamOptions() };
+            Assert.Contains(new DataStreamFactory.DataStreamOptions(), seen);
+        }
+
+        [Fact]
         public void SpilledPagesGoToFilesInTheBackingStoreFolderAndComeBackInOrder()
         {
             string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
