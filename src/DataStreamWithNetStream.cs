@@ -128,9 +128,9 @@ namespace Intel.DAL.Common.Utils
 					_stream = null;                    
 				}
 
-				// Convert the bytes into uints
+				// Convert the bytes into uints; a partial trailing uint is dropped
 				uint[] retv = new uint[(readSize / 4)];
-				Buffer.BlockCopy(buffer, 0, retv, 0, (int)readSize);
+				Buffer.BlockCopy(buffer, 0, retv, 0, retv.Length * UintSize);
 				return retv;
 			}
 		}
