@@ -290,16 +290,16 @@ namespace Intel.DAL.Common.Utils
         }
 
         /// <summary>
-        /// Does nothing before a client connects, so an unconnected server pipe stays open after
-        /// Dispose. After it runs, the object cannot be reused because _pipeServer is null.
+        /// Closes the server pipe, connected or not, so its name is free again. After it runs, the
+        /// object cannot be reused because _pipeServer is null, and later writes are ignored.
         /// </summary>
         public void Terminate()
         {
-            if ((_pipeServer != null)&&(_connected))
+            if (_pipeServer != null)
             {
                 _pipeServer.Close();
                 _connected = false;
-                _doneWriting = false;
+                _doneWriting = true;
                 _pipeServer = null;
             }
         }

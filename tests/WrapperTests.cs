@@ -36,6 +36,10 @@ namespace DataStream.Tests
             Assert.Equal(Words(103, 4), buffer);
             Assert.Equal(Words(107, 3), stream.Read());
             Assert.Null(stream.Read());
+
+            MemoryStream tenBytes = StreamOf(Words(100, 3));
+            tenBytes.SetLength(10);
+            Assert.Equal(Words(100, 2), DataStreamFactory.Create(tenBytes).Read());
         }
 
         [Fact]
@@ -89,9 +93,19 @@ namespace DataStream.Tests
             Assert.True(stream.IsEndOfStream);
             stream.Write(Words(99, 1));
             stream.Terminate();
+            stream.Write(Words(99, 1));
+            Assert.Null(stream.TransferError);
 
             Assert.True(client.Join(5000));
             Assert.Equal(Words(0, 25), WordsOf(received.ToArray()));
+        }
+
+        [Fact]
+        public void APipeDisposedBeforeAnyClientConnectedFreesItsName()
+        {
+            string name = "pipe" + Guid.NewGuid().ToString("N");
+            DataStreamFactory.CreateToPipe(name).Dispose();
+            DataStreamFactory.CreateToPipe(name).Dispose();
         }
 
         [Fact]
