@@ -22,7 +22,7 @@ namespace DataStream.Tests
         private static Func<Exception> StartBlockedCall(Action call)
         {
             Exception error = null;
-            var reader = new Thread(() =>
+            var caller = new Thread(() =>
             {
                 try
                 {
@@ -33,11 +33,11 @@ namespace DataStream.Tests
                     error = e;
                 }
             }) { IsBackground = true };
-            reader.Start();
+            caller.Start();
             Thread.Sleep(200);
             return () =>
             {
-                Assert.True(reader.Join(5000), "The call is still waiting.");
+                Assert.True(caller.Join(5000), "The call is still waiting.");
                 return error;
             };
         }
