@@ -1423,12 +1423,12 @@ namespace Intel.DAL.Common.Utils
                     throw new DataStreamException("Peek size must be a positive number.");
                 }
 
-                long traget = size;
-                if (traget > MaxBufferSize)
+                long target = size;
+                if (target > MaxBufferSize)
                 {
-                    traget = MaxBufferSize;
+                    target = MaxBufferSize;
                 }
-                while (traget + offset > _bufferSize && state != (long)State.DoneWriting)
+                while (target + offset > _bufferSize && state != (long)State.DoneWriting)
                 {
                     _producedDataIndicator++;
                     Monitor.Exit(_sync);
@@ -1475,15 +1475,15 @@ namespace Intel.DAL.Common.Utils
                     }
                 }
 
-                if (traget > _bufferSize - offset)
-                    traget = _bufferSize - offset;
+                if (target > _bufferSize - offset)
+                    target = _bufferSize - offset;
 
-                if (traget < 1) { return new uint[0]; }
+                if (target < 1) { return new uint[0]; }
 
                 // Worked out after the waits, since reads and writes move the pages meanwhile.
                 // Convert the offset into an absolute stream position using the earliest unread
                 // page. Example: with the current read page at absolute offset 5000, read position
-                // 10 and offset 3, the target is 5013.
+                // 10 and offset 3, firstStartIndex is 5013.
                 long firstStartIndex = _currentReadPagePosition + offset;
                 if (_currentReadPage.Size != 0)
                 {
@@ -1498,7 +1498,7 @@ namespace Intel.DAL.Common.Utils
                     firstStartIndex += _currentWritePage.AbsoluteOffset;
                 }
 
-                uint[] result = new uint[traget];
+                uint[] result = new uint[target];
                 int pageIndex = 0;
                 int pageOffset = 0;
 
@@ -1519,7 +1519,7 @@ namespace Intel.DAL.Common.Utils
                 }
                 else
                 {
-                    // BSAERCH
+                    // Search the queued pages for the one holding firstStartIndex.
                     int low = 0;
                     long high = _pages.Count - 1;
                     int mid = 0;
@@ -1561,7 +1561,7 @@ namespace Intel.DAL.Common.Utils
                     }
                 }
 
-                long remaining = traget;
+                long remaining = target;
                 long ro = firstStartIndex - page.AbsoluteOffset;
                 pageOffset = (int)ro;
                 int resultIndex = 0;

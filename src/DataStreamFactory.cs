@@ -149,14 +149,14 @@ namespace Intel.DAL.Common.Utils
             // it half filled. A missing or bad file leaves an empty map instead of null, and the
             // file is not read again.
             var reportEnabledDataStreamNames = new Dictionary<string, int>();
-            string streamtPerfReportEnablerFilePath = Path.Combine(Directory.GetCurrentDirectory(), "DataStreamPerfReportEnabler.xml");
-            if (File.Exists(streamtPerfReportEnablerFilePath))
+            string streamPerfReportEnablerFilePath = Path.Combine(Directory.GetCurrentDirectory(), "DataStreamPerfReportEnabler.xml");
+            if (File.Exists(streamPerfReportEnablerFilePath))
             {
                 // Any parse or conversion error is swallowed. Entries added before the failing
                 // element stay in the map, and entries after it are lost.
                 try
                 {
-                    XPathDocument perfDoc = new XPathDocument(streamtPerfReportEnablerFilePath);
+                    XPathDocument perfDoc = new XPathDocument(streamPerfReportEnablerFilePath);
                     XPathNodeIterator iter = perfDoc.CreateNavigator().Select("/DataStreamWithPerfReport/datastream");
                     while (iter.MoveNext())
                     {
