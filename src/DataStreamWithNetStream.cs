@@ -129,7 +129,7 @@ namespace Intel.DAL.Common.Utils
 				}
 
 				// Convert the bytes into uints; a partial trailing uint is dropped
-				uint[] retv = new uint[(readSize / 4)];
+				uint[] retv = new uint[readSize / UintSize];
 				Buffer.BlockCopy(buffer, 0, retv, 0, retv.Length * UintSize);
 				return retv;
 			}
@@ -146,11 +146,11 @@ namespace Intel.DAL.Common.Utils
 				bool readAllRemaining = true;
 				// Sizes in whole uints. A partial trailing uint counts as nothing, so the read
 				// that reaches it also releases the stream.
-				if ((_stream.Length - _stream.Position) / 4 > MaxBufferSize) {
+				if ((_stream.Length - _stream.Position) / UintSize > MaxBufferSize) {
 					readAllRemaining = false;
 					bufferSize = MaxBufferSize;
 				} else {
-					bufferSize = (int)((_stream.Length - _stream.Position) / 4);
+					bufferSize = (int)((_stream.Length - _stream.Position) / UintSize);
 				}
 				// Limiting to maxSize means more data may remain, so the stream stays open. This
 				// holds even when the remainder equals maxSize exactly, in which case the next
@@ -161,7 +161,7 @@ namespace Intel.DAL.Common.Utils
 				}
 
 				uint[] retv = new uint[bufferSize];
-				byte[] buffer = new byte[(bufferSize * 4)];
+				byte[] buffer = new byte[bufferSize * UintSize];
 				_stream.Read(buffer, 0, buffer.Length);
 
 				if (readAllRemaining) {
@@ -200,11 +200,11 @@ namespace Intel.DAL.Common.Utils
 				// figure out how many uints we are going to read
 				int bufferSize = 0;
 				bool readAllRemaining = true;
-				if ((_stream.Length - _stream.Position) / 4 > MaxBufferSize) {
+				if ((_stream.Length - _stream.Position) / UintSize > MaxBufferSize) {
 					readAllRemaining = false;
 					bufferSize = MaxBufferSize;
 				} else {
-					bufferSize = (int)((_stream.Length - _stream.Position) / 4);
+					bufferSize = (int)((_stream.Length - _stream.Position) / UintSize);
 				}
 
 				// now make sure that we only read as much as the caller wants
@@ -285,11 +285,11 @@ namespace Intel.DAL.Common.Utils
 
 				_stream.Position = offset;
 
-				if (size > (_stream.Length - _stream.Position) / 4) {
-					size = (int)((_stream.Length - _stream.Position) / 4);
+				if (size > (_stream.Length - _stream.Position) / UintSize) {
+					size = (int)((_stream.Length - _stream.Position) / UintSize);
 				}
 
-				byte[] buffer = new byte[(size * 4)];
+				byte[] buffer = new byte[size * UintSize];
 				_stream.Read(buffer, 0, buffer.Length);
 
 				uint[] retv = new uint[size];
@@ -324,7 +324,7 @@ namespace Intel.DAL.Common.Utils
                     isDone = (source.IsEndOfStream);
                     continue;
                 }
-                byte[] byteData = new byte[data.Length * 4];
+                byte[] byteData = new byte[data.Length * UintSize];
                 Buffer.BlockCopy(data, 0, byteData, 0, byteData.Length);
                 destination.Write(byteData, 0, byteData.Length);
             }
