@@ -110,7 +110,7 @@ namespace Intel.DAL.Common.Utils
         /// Blocks the calling writer until a client connects, so the first Write does not return
         /// without a reader.
         /// </summary>
-        private void _WaitForConnection()
+        private void WaitForConnection()
         {
             if (!_connected)
             {
@@ -130,17 +130,17 @@ namespace Intel.DAL.Common.Utils
         /// </summary>
         public uint[] Read()
         {
-            UInt32 _bufferNumObjects = 1024;
+            UInt32 bufferNumObjects = 1024;
             uint[] retv = null;
 
             if (_connected)
             {
-                byte[] buffer = new byte[(int)_bufferNumObjects * sizeof(uint)];
+                byte[] buffer = new byte[bufferNumObjects * sizeof(uint)];
                 int readSize = _pipeServer.Read(buffer, 0, buffer.Length);
                 // Integer division truncates to whole uints, and the copy length matches, so
                 // BlockCopy never exceeds either array.
-                retv = new uint[readSize / 4];
-                int nFinalSizeWithByteUnit = (readSize / 4) * sizeof(uint);
+                retv = new uint[readSize / sizeof(uint)];
+                int nFinalSizeWithByteUnit = (readSize / sizeof(uint)) * sizeof(uint);
                 Buffer.BlockCopy(buffer, 0, retv, 0, nFinalSizeWithByteUnit);
             }
 
@@ -155,8 +155,8 @@ namespace Intel.DAL.Common.Utils
             {
                 byte[] buffer = new byte[maxSize * sizeof(uint)];
                 int readSize = _pipeServer.Read(buffer, 0, buffer.Length);
-                retv = new uint[readSize / 4];
-                int nFinalSizeWithByteUnit = (readSize / 4) * sizeof(uint);
+                retv = new uint[readSize / sizeof(uint)];
+                int nFinalSizeWithByteUnit = (readSize / sizeof(uint)) * sizeof(uint);
                 Buffer.BlockCopy(buffer, 0, retv, 0, nFinalSizeWithByteUnit);
             }
 
@@ -171,7 +171,7 @@ namespace Intel.DAL.Common.Utils
         {
             if (!_doneWriting)
             {
-                _WaitForConnection();
+                WaitForConnection();
 
                 byte[] tmpBuf = new byte[buffer.Length * sizeof(uint)];
                 Buffer.BlockCopy(buffer, 0, tmpBuf, 0, tmpBuf.Length);
@@ -207,7 +207,7 @@ namespace Intel.DAL.Common.Utils
                 if (maxSize > buffer.Length)
                     maxSize = buffer.Length;
 
-                _WaitForConnection();
+                WaitForConnection();
 
                 byte[] tmpBuf = new byte[maxSize * sizeof(uint)];
                 Buffer.BlockCopy(buffer, 0, tmpBuf, 0, tmpBuf.Length);
@@ -248,7 +248,7 @@ namespace Intel.DAL.Common.Utils
                 if (offset + maxSize > buffer.Length)
                     maxSize = buffer.Length - offset;
 
-                _WaitForConnection();
+                WaitForConnection();
 
 
                 byte[] tmpBuf = new byte[maxSize * sizeof(uint)];
@@ -335,12 +335,12 @@ namespace Intel.DAL.Common.Utils
             {
                 if (maxNumElements > buffer.Length)
                     maxNumElements = buffer.Length;
-                byte[] _byteTmpBuf = new byte[maxNumElements * sizeof(uint)];
+                byte[] byteTmpBuf = new byte[maxNumElements * sizeof(uint)];
 
-                retv = _pipeServer.Read(_byteTmpBuf, 0, _byteTmpBuf.Length);
+                retv = _pipeServer.Read(byteTmpBuf, 0, byteTmpBuf.Length);
 
                 int nFinalSizeWithByteUnit = (retv / sizeof(uint)) * sizeof(uint);
-                Buffer.BlockCopy(_byteTmpBuf, 0, buffer, 0, nFinalSizeWithByteUnit);
+                Buffer.BlockCopy(byteTmpBuf, 0, buffer, 0, nFinalSizeWithByteUnit);
             }
 
             return retv;
