@@ -472,7 +472,7 @@ namespace Intel.DAL.Common.Utils
                     }
                     uint[] result = new uint[page.Size];
                     int length = result.Length;
-                    System.Buffer.BlockCopy(page.Buffer, 0, result, 0, length * UintSize);
+                    Buffer.BlockCopy(page.Buffer, 0, result, 0, length * UintSize);
 
                     DecreaseBufferSize(length);
                     Interlocked.Add(ref _dataAvailableSize, -length);
@@ -484,7 +484,7 @@ namespace Intel.DAL.Common.Utils
                     // Return only the unread tail of a page left partly consumed by a sized read.
                     uint[] result = new uint[_currentReadPage.Size - _currentReadPagePosition];
                     int length = result.Length;
-                    System.Buffer.BlockCopy(
+                    Buffer.BlockCopy(
                         _currentReadPage.Buffer,
                         _currentReadPagePosition * UintSize,
                         result,
@@ -632,7 +632,7 @@ namespace Intel.DAL.Common.Utils
                         else if (_currentWritePage.Size > 0)
                         {
                             page = _currentWritePage;
-                            _currentWritePage.Buffer = new uint[_writeCombiningSize]; // see later
+                            _currentWritePage.Buffer = new uint[_writeCombiningSize];
                             _currentWritePage.Size = 0;
                         }
                         else
@@ -814,7 +814,7 @@ namespace Intel.DAL.Common.Utils
                         else if (_currentWritePage.Size > 0)
                         {
                             page = _currentWritePage;
-                            _currentWritePage.Buffer = new uint[_writeCombiningSize]; // see later
+                            _currentWritePage.Buffer = new uint[_writeCombiningSize];
                             _currentWritePage.Size = 0;
                         }
                         else
@@ -1521,7 +1521,7 @@ namespace Intel.DAL.Common.Utils
                 {
                     // Search the queued pages for the one holding firstStartIndex.
                     int low = 0;
-                    long high = _pages.Count - 1;
+                    int high = _pages.Count - 1;
                     int mid = 0;
                     while (true)
                     {
@@ -1531,17 +1531,17 @@ namespace Intel.DAL.Common.Utils
                         }
                         else if (_writeCombiningSize > 0)
                         {
-                            long numerator = _pages[(int)high].AbsoluteOffset +
-                                             _pages[(int)high].Size - _pages[(int)low].AbsoluteOffset;
-                            long denominator = firstStartIndex - _pages[(int)low].AbsoluteOffset;
+                            long numerator = _pages[high].AbsoluteOffset +
+                                             _pages[high].Size - _pages[low].AbsoluteOffset;
+                            long denominator = firstStartIndex - _pages[low].AbsoluteOffset;
                             double split = (double)numerator / denominator;
                             mid = (int)(low + (high - low) * split);
                             if (mid < low) mid = low;
-                            else if (mid > high) mid = (int)high;
+                            else if (mid > high) mid = high;
                         }
                         else
                         {
-                            mid = (int)((high + low) / 2);
+                            mid = (high + low) / 2;
                         }
 
                         page = _pages[mid];
@@ -1562,8 +1562,7 @@ namespace Intel.DAL.Common.Utils
                 }
 
                 long remaining = target;
-                long ro = firstStartIndex - page.AbsoluteOffset;
-                pageOffset = (int)ro;
+                pageOffset = (int)(firstStartIndex - page.AbsoluteOffset);
                 int resultIndex = 0;
                 while (remaining > 0)
                 {
